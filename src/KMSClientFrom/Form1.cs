@@ -61,8 +61,8 @@ namespace WindowsFormsApplication1
             else
             {
                 notifyIcon.Visible = true;
-                this.Hide();
                 this.ShowInTaskbar = false;
+                this.Hide();
             }
         }
 
@@ -208,8 +208,8 @@ namespace WindowsFormsApplication1
         private void button1_Click(object sender, EventArgs e)
         {
             this.notifyIcon.Visible = true;
-            this.Hide();
             this.ShowInTaskbar = false;
+            this.Hide();
         }
 
         private void notifyIcon_Click(object sender, EventArgs e)
