@@ -100,6 +100,7 @@ namespace WindowsFormsApplication1
             Utility.writeLog("=== KMS Client START ===", "LOG");
             if (getXmlData())
             {
+                kioskMonitor();
                 string Recvstr = queryJobServer("");
                 if(Recvstr.Length > 0)
                 {
