@@ -38,14 +38,14 @@ namespace KMSClientFrom.Tests
             Directory.Delete(work, true);
         }
 
-        private object Call(string method, params object[] args)
+        private void Call(string method)
         {
-            return typeof(Form1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+            typeof(Form1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
         }
 
         private void StartServer(int port, string arguments)
         {
-            servers.Add(Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }));
+            servers.Add(Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments) { UseShellExecute = false }));
             for (int i = 0; ; i++)
             {
                 try { new TcpClient("127.0.0.1", port).Close(); return; }
