@@ -44,7 +44,7 @@ namespace WindowsFormsApplication1.com
             int result = 0;
             try
             {
-                if (conn == null)
+                if (conn == null || conn.State == ConnectionState.Closed)
                 {
                     conn = new SqlConnection(ConfigurationManager.AppSettings["DB_VALVARA_String"]);
                     conn.Open();
@@ -70,7 +70,7 @@ namespace WindowsFormsApplication1.com
             DataTable result = new DataTable(); ;
             try
             {
-                if (conn == null)
+                if (conn == null || conn.State == ConnectionState.Closed)
                 {
                     conn = new SqlConnection(ConfigurationManager.AppSettings["DB_VALVARA_String"]);
                     conn.Open();

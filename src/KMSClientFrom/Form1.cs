@@ -134,7 +134,7 @@ namespace WindowsFormsApplication1
                                         {
                                             Utility.writeLog("解壓縮成功 : " + fArray[3], "LOG");
                                             // 將下載檔照檔案結構置換複製至目的路徑
-                                            CopyFiles(targetDir, kioskPath);
+                                            bool copyStatus = CopyFiles(targetDir, kioskPath);
                                             // 刪除ftp下載檔
                                             try
                                             {
@@ -153,7 +153,7 @@ namespace WindowsFormsApplication1
                                                 Utility.writeLog("刪檔錯誤 : " + ex.Message, "LOG");
                                             }
 
-                                            exeStauts = true;
+                                            exeStauts = copyStatus;
                                         }
                                     }
                                     updateJobServer(jc[i], exeStauts);
@@ -379,6 +379,7 @@ namespace WindowsFormsApplication1
                         ftpClient.GetFile(fileItem, Stream.Synchronized(fs), false);
                         fs.Close();
                         System.Threading.Thread.Sleep(30);
+                        result = true;
                         break;
                     }
                     catch (Exception fex)
@@ -394,7 +395,6 @@ namespace WindowsFormsApplication1
                     }
                 }
                 ftpClient.Close();
-                result = true;
             }
             catch (Exception exx)
             {
@@ -511,6 +511,8 @@ namespace WindowsFormsApplication1
                         {
                             string fileName = targetDir + "\\" + theEntry.Name;
                             fileName = fileName.Replace("\\ ", "\\");
+                            if (!Path.GetFullPath(fileName).StartsWith(Path.GetFullPath(targetDir) + Path.DirectorySeparatorChar))
+                                throw new IOException("Entry is outside the target folder : " + theEntry.Name);
                             string fileDirectory = Path.GetDirectoryName(fileName);
 
                             if (!Directory.Exists(fileDirectory))
@@ -545,8 +547,9 @@ namespace WindowsFormsApplication1
             return result;
         }
 
-        public void CopyFiles(string sourceDir, string targetDir)
+        public bool CopyFiles(string sourceDir, string targetDir)
         {
+            bool result = true;
             try
             {
                 if (!Directory.Exists(targetDir))
@@ -558,12 +561,14 @@ namespace WindowsFormsApplication1
                     System.IO.File.Copy(file, System.IO.Path.Combine(targetDir, System.IO.Path.GetFileName(file)), true);
 
                 foreach (string subDir in System.IO.Directory.GetDirectories(sourceDir))
-                    CopyFiles(subDir, System.IO.Path.Combine(targetDir, System.IO.Path.GetFileName(subDir)));
+                    result = CopyFiles(subDir, System.IO.Path.Combine(targetDir, System.IO.Path.GetFileName(subDir))) && result;
             }
             catch (Exception exx)
             {
+                result = false;
                 Utility.writeLog("CopyFiles Exception : " + exx.Message, "LOG");
             }
+            return result;
         }
     }
 }

@@ -53,6 +53,14 @@ namespace KMSClientFrom.Tests
             }
         }
 
+        private void Zip(string path, params string[] entries)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, "ftp", path)));
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(work, "ftp", path), ZipArchiveMode.Create))
+                foreach (string name in entries)
+                    using (StreamWriter entry = new StreamWriter(zip.CreateEntry(name).Open())) entry.Write(name);
+        }
+
         private string Log()
         {
             return File.ReadAllText(Path.Combine(work, "LOG", DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("yyyyMMdd") + "_LOG.TXT"));
@@ -63,24 +71,28 @@ namespace KMSClientFrom.Tests
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceSetup.xml"), Path.Combine(work, "ServiceSetup.xml"));
             Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\KioskPlafotm", "kioskId", "K001");
-            Directory.CreateDirectory(Path.Combine(work, "ftp", "a", "b", "c"));
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(work, "ftp", "a", "b", "c", "file.zip"), ZipArchiveMode.Create))
-            {
-                using (StreamWriter entry = new StreamWriter(zip.CreateEntry("sub/app.txt").Open())) entry.Write("new version");
-                using (StreamWriter entry = new StreamWriter(zip.CreateEntry("setting.ini").Open())) entry.Write("[kiosk]");
-            }
+            Zip("a/b/c/file.zip", "sub/app.txt", "setting.ini");
+            // Jobs that must fail: a missing zip, an entry that climbs out of the unzip folder, and a copy that
+            // cannot create kiosk/locked because a file stands there.
+            Zip("a/b/d/slip.zip", "../../../../../escaped.txt");
+            Zip("a/b/e/blocked.zip", "locked/app.txt");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(work, "kiosk")).FullName, "locked"), "");
             StartServer(2121, "-m pyftpdlib -i 127.0.0.1 -p 2121 -d ftp -u kiosk -P kiosk");
-            StartServer(8080, Path.Combine(Stubs, "kms_server.py") + " 8080 record.txt K001,1,11,a/b/c/file.zip K001,2,21,a/b/c/missing.zip");
+            StartServer(8080, Path.Combine(Stubs, "kms_server.py") + " 8080 record.txt K001,1,11,a/b/c/file.zip K001,2,21,a/b/c/missing.zip K001,3,31,a/b/d/slip.zip K001,4,41,a/b/e/blocked.zip");
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "kiosk") + ":" + Environment.GetEnvironmentVariable("PATH"));
 
             Call("Run");
 
-            Assert.Equal("new version", File.ReadAllText(Path.Combine(work, "kiosk", "sub", "app.txt")));
+            Assert.Equal("sub/app.txt", File.ReadAllText(Path.Combine(work, "kiosk", "sub", "app.txt")));
             Assert.False(File.Exists(Path.Combine(work, "kiosk", "setting.ini")));
+            Assert.False(File.Exists(Path.Combine(work, "escaped.txt")));
+            Assert.DoesNotContain("FTP下載成功 : missing.zip", Log());
             Assert.False(File.Exists(Path.Combine(work, "fileTemp", "a", "b", "c", "file.zip")));
             string[] record = File.ReadAllLines(Path.Combine(work, "record.txt"));
             Assert.Contains("updatejob JobID=1&JobDetailID=11&FileName=a/b/c/file.zip&Status=1", record);
             Assert.Contains("updatejob JobID=2&JobDetailID=21&FileName=a/b/c/missing.zip&Status=0", record);
+            Assert.Contains("updatejob JobID=3&JobDetailID=31&FileName=a/b/d/slip.zip&Status=0", record);
+            Assert.Contains("updatejob JobID=4&JobDetailID=41&FileName=a/b/e/blocked.zip&Status=0", record);
             Assert.Contains("kiosk_monitor kioskType=KIOSK kioskID=K001", record);
             string kioskRecord = Path.Combine(work, "kiosk_stub.log");
             for (int i = 0; i < 50 && File.ReadAllLines(kioskRecord).Length < 2; i++)
