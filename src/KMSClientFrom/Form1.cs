@@ -115,18 +115,18 @@ namespace WindowsFormsApplication1
                                 Utility.writeLog("執行 : Kill Kiosk Process OK ", "LOG");
                                 for (int i = 0; i <= jc.Count - 1; i++)
                                 {
-                                    bool exeStauts = false;
+                                    bool exeStatus = false;
                                     string[] fArray = jc[i].FileName.Split('/');
                                     string localPath = tempPath + fArray[0] + "\\" + fArray[1] + "\\" + fArray[2] + "\\" + fArray[3];
-                                    string localPath1 = tempPath + fArray[0] + "\\" + fArray[1] + "\\" + fArray[2] + "\\";
+                                    string localFolder = tempPath + fArray[0] + "\\" + fArray[1] + "\\" + fArray[2] + "\\";
                                     string ftpPath = fArray[0] + "/" + fArray[1] + "/" + fArray[2] + "/";
 
-                                    if (!Directory.Exists(localPath1))
+                                    if (!Directory.Exists(localFolder))
                                     {
-                                        Directory.CreateDirectory(localPath1);
+                                        Directory.CreateDirectory(localFolder);
                                     }
                                     string targetDir = Path.GetDirectoryName(localPath) + "\\UNZIP";
-                                    if (FTP_ExecuteGetFileList(localPath1, ftpPath, fArray[3]))
+                                    if (FTP_ExecuteGetFileList(localFolder, ftpPath, fArray[3]))
                                     {
                                         Utility.writeLog("FTP下載成功 : " + fArray[3], "LOG");
                                         // 解壓縮
@@ -138,7 +138,7 @@ namespace WindowsFormsApplication1
                                             // 刪除ftp下載檔
                                             try
                                             {
-                                                DirectoryInfo dirInfo = new DirectoryInfo(localPath1);
+                                                DirectoryInfo dirInfo = new DirectoryInfo(localFolder);
                                                 foreach (FileInfo file in dirInfo.GetFiles())
                                                 {
                                                     file.Delete();
@@ -153,10 +153,10 @@ namespace WindowsFormsApplication1
                                                 Utility.writeLog("刪檔錯誤 : " + ex.Message, "LOG");
                                             }
 
-                                            exeStauts = copyStatus;
+                                            exeStatus = copyStatus;
                                         }
                                     }
-                                    updateJobServer(jc[i], exeStauts);
+                                    updateJobServer(jc[i], exeStatus);
                                 }
                             }
                         }
@@ -187,8 +187,8 @@ namespace WindowsFormsApplication1
                     if (Directory.Exists(s))
                     {
                         DirectoryInfo dirInfo = new DirectoryInfo(s);
-                        TimeSpan tString = DateTime.Now.Subtract(dirInfo.LastWriteTime);
-                        if (tString.Days > KeepLogDay)
+                        TimeSpan logAge = DateTime.Now.Subtract(dirInfo.LastWriteTime);
+                        if (logAge.Days > KeepLogDay)
                         {
                             dirInfo.Delete(true);
                         }
@@ -309,12 +309,12 @@ namespace WindowsFormsApplication1
             return result;
         }
 
-        public string updateJobServer(JobClass job, bool exeStauts)
+        public string updateJobServer(JobClass job, bool exeStatus)
         {
             string result = "";
             try
             {
-                string sStatus = (exeStauts) ? "1" : "0";
+                string sStatus = (exeStatus) ? "1" : "0";
                 Utility.writeLog("KMS Client Send Message Start", "LOG");
                 String url = updateJobURL + "?JobID=" + job.JobID + "&JobDetailID=" + job.JobDetailID + "&FileName=" + job.FileName + "&Status=" + sStatus;
                 Byte[] requestBytes = System.Text.Encoding.ASCII.GetBytes("");
@@ -435,7 +435,7 @@ namespace WindowsFormsApplication1
                 {
                     using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), recvcode))
                     {
-                        string result = streamReader.ReadToEnd();
+                        streamReader.ReadToEnd();
                     }
                 }
             }
@@ -501,11 +501,10 @@ namespace WindowsFormsApplication1
                 if (password != null && password != String.Empty)
                     s.Password = password;
                 ZipEntry theEntry;
-                string tmpEntry = String.Empty;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    string directoryName = Path.GetFileName(theEntry.Name);
-                    if (directoryName != String.Empty)
+                    string entryFileName = Path.GetFileName(theEntry.Name);
+                    if (entryFileName != String.Empty)
                     {
                         if (theEntry.Name.IndexOf(".ini") < 0)
                         {
