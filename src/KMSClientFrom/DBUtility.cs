@@ -8,7 +8,6 @@ namespace WindowsFormsApplication1.com
     public class DBUtility
     {
         SqlConnection conn = null;
-        SqlCommand cmd = null;
 
         public bool connection()
         {
@@ -67,7 +66,7 @@ namespace WindowsFormsApplication1.com
         }
         public DataTable exeQuery(string sqlString, bool exeClose = true)
         {
-            DataTable result = new DataTable(); ;
+            DataTable result = new DataTable();
             try
             {
                 if (conn == null || conn.State == ConnectionState.Closed)
