@@ -134,7 +134,7 @@ namespace WindowsFormsApplication1
                                         {
                                             Utility.writeLog("解壓縮成功 : " + fArray[3], "LOG");
                                             // 將下載檔照檔案結構置換複製至目的路徑
-                                            bool copyStatus = CopyFiles(targetDir, kioskPath);
+                                            exeStatus = CopyFiles(targetDir, kioskPath);
                                             // 刪除ftp下載檔
                                             try
                                             {
@@ -152,8 +152,6 @@ namespace WindowsFormsApplication1
                                             {
                                                 Utility.writeLog("刪檔錯誤 : " + ex.Message, "LOG");
                                             }
-
-                                            exeStatus = copyStatus;
                                         }
                                     }
                                     updateJobServer(jc[i], exeStatus);

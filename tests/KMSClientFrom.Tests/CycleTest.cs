@@ -55,8 +55,9 @@ namespace KMSClientFrom.Tests
 
         private void Zip(string path, params string[] entries)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, "ftp", path)));
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(work, "ftp", path), ZipArchiveMode.Create))
+            string zipFile = Path.Combine(work, "ftp", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(zipFile));
+            using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
                 foreach (string name in entries)
                     using (StreamWriter entry = new StreamWriter(zip.CreateEntry(name).Open())) entry.Write(name);
         }
